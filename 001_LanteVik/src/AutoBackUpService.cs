@@ -151,12 +151,13 @@ namespace LanteVik
         private void clientConnect(IAsyncResult ar)
         {
             TcpListener listener = (TcpListener)ar.AsyncState;
+            TcpClient client = null;
 
             try
             {
                 //一个非阻塞方法，返回一个已连接的客户。和套接字
                 //实例，在这个实例中我们将做提供真正的服务工作。
-                TcpClient client = listener.EndAcceptTcpClient(ar);
+                client = listener.EndAcceptTcpClient(ar);
                 //得到链接的IP
                 string guestIP = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString();
 
@@ -277,6 +278,9 @@ namespace LanteVik
             }
             catch
             {
+                //出错(如拒绝的文件名)时关闭连接，客户端不再等待
+                if (client != null)
+                    client.Close();
             }
             finally
             {
@@ -390,7 +394,7 @@ namespace LanteVik
         {
             cfgisread = false;
             ServiceConfig._BackUPConfig = new BackUPConfig();
-            string diskD = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles).Substring(0, 2) + "\\";
+            string diskD = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles).PadRight(2).Substring(0, 2).Trim() + "\\";
             string filePath = diskD + "MeltaRoAutoBKConfig.db";
             if (File.Exists(filePath))
             {

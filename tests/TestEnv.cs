@@ -1,0 +1,170 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Net.Sockets;
+using System.Diagnostics;
+using System.Reflection;
+using System.Threading;
+using System.Text;
+using System.Data.SQLite;
+using MySql.Data.MySqlClient;
+using Newtonsoft.Json;
+using LanteVik;
+using Xunit;
+
+// ServiceConfig._BackUPConfig and port 9458 are shared by the whole process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BackEnd.Tests
+{
+    /// <summary>
+    /// A ResDirectory with its SQLite database, the MariaDB test database, the config file and a client of port 9458.
+    /// </summary>
+    static class TestEnv
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "lantevik-tests-" + Guid.NewGuid().ToString("N"));
+        public static readonly string ResDirectory = Path.Combine(Root, "res");
+        public static readonly string TargetDirectory = Path.Combine(Root, "bak");
+        public static readonly string MySqlServer = Environment.GetEnvironmentVariable("LANTEVIK_TEST_MYSQL") ?? "server=localhost;port=3306;uid=lantevik;pwd=lantevik";
+        public const string MySqlDatabase = "lantevik_test";
+        public const string ConfigFile = "/MeltaRoAutoBKConfig.db";
+
+        static string Schema(string name)
+        {
+            return File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "schema", name));
+        }
+
+        /// <summary>A fresh ResDirectory/Grids.dll from the schema, and the service's settings pointing at it.</summary>
+        public static BackUPConfig UseSqlite()
+        {
+            Directory.CreateDirectory(ResDirectory);
+            string db = Path.Combine(ResDirectory, "Grids.dll");
+            File.Delete(db);
+            BackUPConfig cfg = NewConfig("sqlite", "Data Source=" + db);
+            using (SQLiteConnection conn = new SQLiteConnection(cfg.DBConnStr))
+            {
+                conn.Open();
+                new SQLiteCommand(Schema("sqlite.sql"), conn).ExecuteNonQuery();
+            }
+            return ServiceConfig._BackUPConfig = cfg;
+        }
+
+        /// <summary>A fresh MariaDB test database from the schema, and the service's settings pointing at it.</summary>
+        public static BackUPConfig UseMySql()
+        {
+            Directory.CreateDirectory(ResDirectory);
+            using (MySqlConnection conn = new MySqlConnection(MySqlServer))
+            {
+                conn.Open();
+                new MySqlCommand("DROP DATABASE IF EXISTS " + MySqlDatabase + "; CREATE DATABASE " + MySqlDatabase + " CHARACTER SET utf8mb4; USE " + MySqlDatabase + ";" + Schema("mysql.sql"), conn).ExecuteNonQuery();
+            }
+            return ServiceConfig._BackUPConfig = NewConfig("mysql", MySqlServer + ";database=" + MySqlDatabase);
+        }
+
+        public static BackUPConfig Use(string dataBase)
+        {
+            return dataBase == "sqlite" ? UseSqlite() : UseMySql();
+        }
+
+        static BackUPConfig NewConfig(string dataBase, string connStr)
+        {
+            BackUPConfig cfg = new BackUPConfig();
+            cfg.DataBase = dataBase;
+            cfg.DBConnStr = connStr;
+            cfg.ResDirectory = ResDirectory;
+            cfg.TargetDirectory = TargetDirectory;
+            cfg.BackUPFilesCount = 2;
+            return cfg;
+        }
+
+        /// <summary>Writes the config file as the README makes it: the JSON, gzip-compressed, base64-encoded.</summary>
+        public static void WriteConfigFile(object config)
+        {
+            MemoryStream ms = new MemoryStream();
+            using (GZipStream gz = new GZipStream(ms, CompressionMode.Compress))
+            {
+                byte[] json = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(config));
+                gz.Write(json, 0, json.Length);
+            }
+            File.WriteAllText(ConfigFile, Convert.ToBase64String(ms.ToArray()));
+        }
+
+        /// <summary>The service's class with its 10 s timer stopped, so that it does not re-read the config file during a test.</summary>
+        public static AutoBackUpService NewService()
+        {
+            AutoBackUpService service = new AutoBackUpService();
+            ((System.Timers.Timer)typeof(AutoBackUpService).GetField("t_Main", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service)).Stop();
+            return service;
+        }
+
+        /// <summary>Sends one request to port 9458; shutdown ends a request that has no end marker.</summary>
+        public static byte[] Send(string request, bool shutdown = true)
+        {
+            using (TcpClient client = new TcpClient("127.0.0.1", 9458))
+            {
+                NetworkStream ns = client.GetStream();
+                byte[] buff = Encoding.UTF8.GetBytes(request);
+                ns.Write(buff, 0, buff.Length);
+                if (shutdown)
+                    client.Client.Shutdown(SocketShutdown.Send);
+                MemoryStream ms = new MemoryStream();
+                ns.CopyTo(ms);
+                return ms.ToArray();
+            }
+        }
+
+        public static string SendText(string request, bool shutdown = true)
+        {
+            return Encoding.UTF8.GetString(Send(request, shutdown));
+        }
+    }
+
+    /// <summary>
+    /// The service as the README starts it: mono-service running LanteVik.exe with MONO_IOMAP=all, from a config file
+    /// for SQLite with a ResDirectory of its own. It is stopped when the test class that uses it is done.
+    /// </summary>
+    public class ServiceProcess : IDisposable
+    {
+        public readonly string ResDirectory = Path.Combine(TestEnv.Root, "service-res");
+        Process process;
+
+        public ServiceProcess()
+        {
+            Directory.CreateDirectory(Path.Combine(ResDirectory, "StyleBGImage"));
+            BackUPConfig cfg = new BackUPConfig();
+            cfg.DataBase = "sqlite";
+            cfg.DBConnStr = "Data Source=" + Path.Combine(ResDirectory, "Grids.dll");
+            cfg.ResDirectory = ResDirectory;
+            cfg.TargetDirectory = Path.Combine(TestEnv.Root, "service-bak");
+            cfg.BackUPTime = DateTime.Now.AddHours(1);
+            TestEnv.WriteConfigFile(cfg);
+
+            ProcessStartInfo psi = new ProcessStartInfo("mono-service", "--no-daemon -l:" + Path.Combine(TestEnv.Root, "service.lock") + " LanteVik.exe");
+            psi.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            psi.UseShellExecute = false;
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            process = Process.Start(psi);
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", 9458)) return;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(200);
+                }
+            }
+            Dispose();
+            throw new Exception("port 9458 did not open");
+        }
+
+        public void Dispose()
+        {
+            if (!process.HasExited)
+                process.Kill();
+            process.WaitForExit();
+            File.Delete(TestEnv.ConfigFile);
+        }
+    }
+}
