@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.IO;
 using System.IO.Compression;
 using System.Net.Sockets;
@@ -64,6 +65,38 @@ namespace BackEnd.Tests
         public static BackUPConfig Use(string dataBase)
         {
             return dataBase == "sqlite" ? UseSqlite() : UseMySql();
+        }
+
+        public const string Password = "secret";
+
+        /// <summary>
+        /// A fresh database with users w1 (role Workers: C01, C02 and a menu entry), off (disabled) and none (U_Type 0),
+        /// and one work order: PurchaseGoods 1 (Gear, 100) of PurchaseOrder PO-1 for Guest ACME.
+        /// </summary>
+        public static void UseSeeded(string dataBase)
+        {
+            Use(dataBase);
+            string md5 = FormHelper.getMd5Hash(Password);
+            Sql("insert into Users (U_LoginName,U_UserName,U_password,U_Enabled,U_Type) values ('w1','Worker','" + md5 + "',1,1),('off','Off','" + md5 + "',0,1),('none','None','" + md5 + "',1,0);"
+                + "insert into Roles (R_Name) values ('Workers'); insert into User_Role (UR_UID,UR_RID) values (1,1);"
+                + "insert into Permission (P_Name,P_Code,P_Type) values ('Count','C01',1),('Report','C02',1),('Menu','M01',0);"
+                + "insert into Role_Permission (RP_RID,RP_PID) values (1,1),(1,2),(1,3);"
+                + "insert into Guest (G_Name,G_Code) values ('ACME','A01');"
+                + "insert into PurchaseOrder (PO_NO,PO_GuestID,PO_BTime,PO_ETime,PO_YWY,PO_Dis) values ('PO-1',1,'2026-01-01 08:00:00','2026-02-01 08:00:00','Li','rush');"
+                + "insert into PurchaseGoods (PG_POID,PG_Name,PG_GM,PG_Dis,PG_Quantity) values (1,'Gear','M8','steel',100);");
+        }
+
+        /// <summary>Runs SQL through the service's own helper for the configured database, without the SystemConfig stamp.</summary>
+        public static void Sql(string sql)
+        {
+            new DataExecute().SysExecuteNonQuery(new MySqlCommand(sql));
+        }
+
+        /// <summary>The first cell of a query, as text.</summary>
+        public static string Scalar(string sql)
+        {
+            DataTable dt = new DataExecute().ExecuteDataSet(new MySqlCommand(sql)).Tables[0];
+            return dt.Rows.Count == 0 ? null : dt.Rows[0][0].ToString();
         }
 
         static BackUPConfig NewConfig(string dataBase, string connStr)

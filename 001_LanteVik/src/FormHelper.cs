@@ -155,7 +155,7 @@ namespace LanteVik
             {
                 obj = default(T);
                 IFormatter formatter = new BinaryFormatter();
-                // Types are resolved by the binder against this assembly only.
+                // Types are resolved by the binder against this assembly and the core library.
                 formatter.Binder = new UBinder();
                 // Encoding.Default is the machine's ANSI code page, so the same text can hash
                 // differently on machines with other code pages.
@@ -278,9 +278,10 @@ namespace LanteVik
         public override Type BindToType(string assemblyName, string typeName)
         {
             // assemblyName is ignored, so a type serialized from another assembly binds to the
-            // type with the same full name here. An unknown name throws SerializationException.
+            // type with the same full name here or in the core library (ArrayList, String,
+            // DateTime). An unknown name throws SerializationException.
             System.Reflection.Assembly ass = System.Reflection.Assembly.GetExecutingAssembly();
-            Type type = ass.GetType(typeName);
+            Type type = ass.GetType(typeName) ?? typeof(object).Assembly.GetType(typeName);
             if (type == null)
             {
                 throw new SerializationException("Type not found: " + typeName);

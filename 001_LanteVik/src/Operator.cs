@@ -44,6 +44,11 @@ namespace LanteVik
                         am = DeleteUO(am);
                         break;
                     }
+                case "deleteuod":
+                    {
+                        am = DeleteUOD(am);
+                        break;
+                    }
                 case "login":
                     {
                         am = Login(am);

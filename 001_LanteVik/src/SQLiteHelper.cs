@@ -229,7 +229,8 @@ namespace LanteVik
                             {
 
                             }
-                            if (ex.Message.ToLower().Contains("uq_") && ex.Message.ToLower().Contains(" unique "))
+                            // SQLite reports a unique violation as "UNIQUE constraint failed: Table.Column".
+                            if ((ex.Message.ToLower().Contains("uq_") && ex.Message.ToLower().Contains(" unique ")) || ex.Message.ToLower().Contains("unique constraint failed"))
                             {
                                 // The three arrays are parallel: index i pairs a table with its
                                 // user-facing label and its unique column, so keep them the same
@@ -300,8 +301,8 @@ namespace LanteVik
         /// <returns>执行结果首行首列</returns>
         public object ExecuteScalar(string connectionString, SQLiteCommand cmd)
         {
-            // Starts at 0; a failure rolls back and returns that 0 without setting ErrorMsg, so a
-            // real 0 and a failure look the same. No SystemConfig stamp is added here.
+            // Starts at 0; a failure rolls back, returns that 0 and sets ErrorMsg, as the MySQL
+            // helper does. No SystemConfig stamp is added here.
             object val = 0;
             if (connectionString == null || connectionString.Length == 0) throw new ArgumentNullException("connectionString");
 
@@ -317,9 +318,10 @@ namespace LanteVik
                         val = cmd.ExecuteScalar();
                         trans.Commit();
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
                         trans.Rollback();
+                        this.ErrorMsg = ex.Message;
                     }
                 }
             }
