@@ -2,8 +2,6 @@ using System;
 using System.Data;
 using System.IO;
 using System.Net.Sockets;
-using System.Reflection;
-using System.ServiceProcess;
 using LanteVik;
 using MySql.Data.MySqlClient;
 using Xunit;
@@ -76,7 +74,7 @@ namespace BackEnd.Tests
             try
             {
                 AutoBackUpService service = TestEnv.NewService();
-                typeof(ServiceBase).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { new string[0] });
+                TestEnv.Start(service);
                 Assert.Null(ServiceConfig._BackUPConfig.DBConnStr);
             }
             finally

@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Net.Sockets;
 using System.Diagnostics;
 using System.Reflection;
+using System.ServiceProcess;
 using System.Threading;
 using System.Text;
 using System.Data.SQLite;
@@ -122,12 +123,21 @@ namespace BackEnd.Tests
             File.WriteAllText(ConfigFile, Convert.ToBase64String(ms.ToArray()));
         }
 
-        /// <summary>The service's class with its 10 s timer stopped, so that it does not re-read the config file during a test.</summary>
+        /// <summary>
+        /// The service's class with its 10 s timer stopped, so that it does not re-read the config file during a test,
+        /// and its listener taken as started, so that port 9458 stays free for the service process and the stand-in guest.
+        /// </summary>
         public static AutoBackUpService NewService()
         {
             AutoBackUpService service = new AutoBackUpService();
             ((System.Timers.Timer)typeof(AutoBackUpService).GetField("t_Main", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service)).Stop();
+            typeof(AutoBackUpService).GetField("TcpListenerStart", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, true);
             return service;
+        }
+
+        public static void Start(AutoBackUpService service)
+        {
+            typeof(ServiceBase).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { new string[0] });
         }
 
         /// <summary>Sends one request to port 9458; shutdown ends a request that has no end marker.</summary>
