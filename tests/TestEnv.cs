@@ -39,7 +39,7 @@ namespace BackEnd.Tests
         /// <summary>A fresh ResDirectory/Grids.dll from the schema, and the service's settings pointing at it.</summary>
         public static BackUPConfig UseSqlite()
         {
-            Directory.CreateDirectory(ResDirectory);
+            ResetDirectories();
             string db = Path.Combine(ResDirectory, "Grids.dll");
             File.Delete(db);
             BackUPConfig cfg = NewConfig("sqlite", "Data Source=" + db);
@@ -54,13 +54,23 @@ namespace BackEnd.Tests
         /// <summary>A fresh MariaDB test database from the schema, and the service's settings pointing at it.</summary>
         public static BackUPConfig UseMySql()
         {
-            Directory.CreateDirectory(ResDirectory);
+            ResetDirectories();
             using (MySqlConnection conn = new MySqlConnection(MySqlServer))
             {
                 conn.Open();
                 new MySqlCommand("DROP DATABASE IF EXISTS " + MySqlDatabase + "; CREATE DATABASE " + MySqlDatabase + " CHARACTER SET utf8mb4; USE " + MySqlDatabase + ";" + Schema("mysql.sql"), conn).ExecuteNonQuery();
             }
             return ServiceConfig._BackUPConfig = NewConfig("mysql", MySqlServer + ";database=" + MySqlDatabase);
+        }
+
+        static void ResetDirectories()
+        {
+            foreach (string dir in new[] { ResDirectory, TargetDirectory })
+            {
+                if (Directory.Exists(dir))
+                    Directory.Delete(dir, true);
+                Directory.CreateDirectory(dir);
+            }
         }
 
         public static BackUPConfig Use(string dataBase)
