@@ -245,7 +245,7 @@ namespace KDInfo
                     pos = html.IndexOf("<a target=");
                     if (pos >= 0)
                     {
-                        int getpos = html.IndexOf("</a>");
+                        int getpos = html.IndexOf("</a>", pos);
                         html = html.Remove(pos, getpos - pos);
                     }
 
