@@ -38,7 +38,8 @@ namespace BackEnd.Tests
         public SyncTests(Guest guest)
         {
             this.guest = guest.Folder;
-            Directory.Delete(guest.Folder, true);
+            if (Directory.Exists(guest.Folder))
+                Directory.Delete(guest.Folder, true);
             TestEnv.UseSqlite();
         }
 
