@@ -35,19 +35,12 @@ namespace BackEnd.Tests
             return Directory.Exists(Target) ? Directory.GetFiles(Target, "*.bak") : new string[0];
         }
 
-        static void Write(string path, string text, DateTime time)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, text);
-            File.SetLastWriteTime(path, time);
-        }
-
         [Fact]
         public void Timer_BacksUpSqliteAtBackUPTime()
         {
             BackUPConfig cfg = TestEnv.UseSqlite();
             IsBackUped.SetValue(null, false);
-            Write(Path.Combine(Res, "UserFace", "u.png"), "face", new DateTime(2020, 1, 1));
+            TestEnv.Write(Path.Combine(Res, "UserFace", "u.png"), "face", new DateTime(2020, 1, 1));
 
             Tick(cfg, DateTime.Now);
 
@@ -84,8 +77,8 @@ namespace BackEnd.Tests
         {
             TestEnv.UseSqlite();
             for (int year = 2001; year <= 2003; year++)
-                Write(Path.Combine(Target, year + "0101000000.bak"), "old", new DateTime(year, 1, 1));
-            Write(Path.Combine(Target, "20000101000000.adbk"), "dump", new DateTime(2000, 1, 1));
+                TestEnv.Write(Path.Combine(Target, year + "0101000000.bak"), "old", new DateTime(year, 1, 1));
+            TestEnv.Write(Path.Combine(Target, "20000101000000.adbk"), "dump", new DateTime(2000, 1, 1));
 
             new DataBackUP().DataBackup(null, null);
 
@@ -99,11 +92,11 @@ namespace BackEnd.Tests
         public void Backup_MirrorsChangedFilesOnly()
         {
             TestEnv.UseSqlite();
-            Write(Path.Combine(Res, "a.txt"), "a", new DateTime(2020, 1, 1));
-            Write(Path.Combine(Res, "Material", "b.nst"), "b", new DateTime(2020, 1, 1));
+            TestEnv.Write(Path.Combine(Res, "a.txt"), "a", new DateTime(2020, 1, 1));
+            TestEnv.Write(Path.Combine(Res, "Material", "b.nst"), "b", new DateTime(2020, 1, 1));
             new DataBackUP().DataBackup(null, null);
-            Write(Path.Combine(Target, "res", "a.txt"), "copy kept", new DateTime(2020, 1, 1));
-            Write(Path.Combine(Res, "Material", "b.nst"), "b changed", new DateTime(2021, 1, 1));
+            TestEnv.Write(Path.Combine(Target, "res", "a.txt"), "copy kept", new DateTime(2020, 1, 1));
+            TestEnv.Write(Path.Combine(Res, "Material", "b.nst"), "b changed", new DateTime(2021, 1, 1));
 
             new DataBackUP().DataBackup(null, null);
 
@@ -116,7 +109,7 @@ namespace BackEnd.Tests
         {
             TestEnv.UseMySql();
             ServiceConfig._BackUPConfig.BackUPFilesCount = 0;
-            Write(Path.Combine(Target, "20000101000000.adbk"), "dump", new DateTime(2000, 1, 1));
+            TestEnv.Write(Path.Combine(Target, "20000101000000.adbk"), "dump", new DateTime(2000, 1, 1));
 
             new DataBackUP().DataBackup(null, null);
 

@@ -43,13 +43,6 @@ namespace BackEnd.Tests
             TestEnv.UseSqlite();
         }
 
-        static void Write(string path, string text, DateTime time)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, text);
-            File.SetLastWriteTime(path, time);
-        }
-
         static void WaitFor(Func<bool> done)
         {
             for (int i = 0; i < 100 && !done(); i++)
@@ -59,10 +52,10 @@ namespace BackEnd.Tests
         [Fact]
         public void FileInfo_ListsResDirectoryByItsRules()
         {
-            Write(Path.Combine(res, "a.txt"), "a", new DateTime(2020, 1, 1));
-            Write(Path.Combine(res, "x.cfg"), "x", new DateTime(2020, 1, 1));
-            Write(Path.Combine(res, "UserFace", "u.png"), "u", new DateTime(2021, 1, 1));
-            Write(Path.Combine(res, "UserFace", "u.txt"), "u", new DateTime(2021, 1, 1));
+            TestEnv.Write(Path.Combine(res, "a.txt"), "a", new DateTime(2020, 1, 1));
+            TestEnv.Write(Path.Combine(res, "x.cfg"), "x", new DateTime(2020, 1, 1));
+            TestEnv.Write(Path.Combine(res, "UserFace", "u.png"), "u", new DateTime(2021, 1, 1));
+            TestEnv.Write(Path.Combine(res, "UserFace", "u.txt"), "u", new DateTime(2021, 1, 1));
 
             ArrayList list = FormHelper.Desrialize(new ArrayList(), System.Text.Encoding.UTF8.GetString(new Synchronous().GetResFileInfo()));
 
@@ -76,11 +69,11 @@ namespace BackEnd.Tests
         [Fact]
         public void FileInfo_ThenFetchesTheGuestsNewerAndMissingFiles()
         {
-            Write(Path.Combine(guest, "Attachment", "a.png"), "missing here", new DateTime(2021, 1, 1));
-            Write(Path.Combine(guest, "UserFace", "u.png"), "newer there", new DateTime(2022, 1, 1));
-            Write(Path.Combine(guest, "Material", "m.nst"), "older there", new DateTime(2019, 1, 1));
-            Write(Path.Combine(res, "UserFace", "u.png"), "older here", new DateTime(2020, 1, 1));
-            Write(Path.Combine(res, "Material", "m.nst"), "newer here", new DateTime(2020, 1, 1));
+            TestEnv.Write(Path.Combine(guest, "Attachment", "a.png"), "missing here", new DateTime(2021, 1, 1));
+            TestEnv.Write(Path.Combine(guest, "UserFace", "u.png"), "newer there", new DateTime(2022, 1, 1));
+            TestEnv.Write(Path.Combine(guest, "Material", "m.nst"), "older there", new DateTime(2019, 1, 1));
+            TestEnv.Write(Path.Combine(res, "UserFace", "u.png"), "older here", new DateTime(2020, 1, 1));
+            TestEnv.Write(Path.Combine(res, "Material", "m.nst"), "newer here", new DateTime(2020, 1, 1));
 
             new Synchronous().GetFileInfo("127.0.0.2");
 
@@ -94,7 +87,7 @@ namespace BackEnd.Tests
         [Fact]
         public void UFile_FetchesTheFileAndStampsItsTime()
         {
-            Write(Path.Combine(guest, "DataFile", "d.txt"), "data", DateTime.Now);
+            TestEnv.Write(Path.Combine(guest, "DataFile", "d.txt"), "data", DateTime.Now);
 
             new Synchronous().UploadFiles("127.0.0.2", "UFile:/DataFile/d.txt\b2020-01-02 03:04:05");
 

@@ -150,6 +150,14 @@ namespace BackEnd.Tests
             typeof(ServiceBase).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { new string[0] });
         }
 
+        /// <summary>Writes a file, with its folder, and sets its write time.</summary>
+        public static void Write(string path, string text, DateTime time)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            File.SetLastWriteTime(path, time);
+        }
+
         /// <summary>Sends one request to port 9458; shutdown ends a request that has no end marker.</summary>
         public static byte[] Send(string request, bool shutdown = true)
         {
