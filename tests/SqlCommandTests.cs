@@ -28,10 +28,10 @@ namespace BackEnd.Tests
             return new DataExecute().NetCMDExecute(JsonConvert.SerializeObject(cmd));
         }
 
-        /// <summary>The reply of ExecuteNonQuery, ExecuteScalar and the others: JSON text on SQLite, plain text on MySQL.</summary>
-        static string Plain(string dataBase, string reply)
+        /// <summary>The reply of ExecuteNonQuery, ExecuteScalar and the others: JSON text on both databases.</summary>
+        static string Plain(string reply)
         {
-            return dataBase == "sqlite" ? JsonConvert.DeserializeObject<string>(reply) : reply;
+            return JsonConvert.DeserializeObject<string>(reply);
         }
 
         [Theory]
@@ -81,6 +81,10 @@ namespace BackEnd.Tests
                 "@BDate", today.AddDays(-120).ToString(f), "@EDate", today.AddDays(2).ToString(f)));
 
             Assert.Equal(new[] { 2.0, 3.0, 4.0, 5.0 }, ((JArray)ds["Table1"]).Select(r => (double)r["UD_Quantity"]).ToArray());
+
+            ds = JObject.Parse(Run(dataBase, "ExecuteDataSet", "select UD_Quantity from UserOpreatorDetail where UD_Date>=@BDate and UD_Date<=@EDate and UD_Quantity in (select UD_Quantity from UserOpreatorDetail where UD_Quantity>2) order by UD_Date;",
+                "@BDate", today.AddDays(-120).ToString(f), "@EDate", today.AddDays(2).ToString(f)));
+            Assert.Equal(new[] { 3.0, 4.0, 5.0 }, ((JArray)ds["Table1"]).Select(r => (double)r["UD_Quantity"]).ToArray());
         }
 
         [Theory]
@@ -90,14 +94,15 @@ namespace BackEnd.Tests
         {
             TestEnv.UseSeeded(dataBase);
             string reply = Run(dataBase, "ExecuteNonQuery", "insert into Guest (G_Name,G_Code) values (@G_Name,@G_Code);", "@G_Name", "Beta", "@G_Code", "B01");
-            Assert.Equal("2", Plain(dataBase, reply));
+            Assert.Equal("1", Plain(reply));
             Assert.Equal("tester", TestEnv.Scalar("select CurrUser from SystemConfig"));
             Assert.NotEqual("", TestEnv.Scalar("select OperationTime from SystemConfig"));
+            Assert.Equal("0", Plain(Run(dataBase, "ExecuteNonQuery", "update Guest set G_Name=@G_Name where G_Code=@G_Code;", "@G_Name", "X", "@G_Code", "none")));
         }
 
         [Theory]
         [InlineData("sqlite", "G_Code", "客户代码\"A01\"")]
-        [InlineData("mysql", "G_Name", "客户名称\"ACME\"")]
+        [InlineData("mysql", "G_Code", "客户代码\"A01\"")]
         public void ExecuteNonQuery_NamesTheDuplicatedValue(string dataBase, string column, string named)
         {
             TestEnv.UseSeeded(dataBase);
@@ -113,7 +118,7 @@ namespace BackEnd.Tests
         public void ExecuteScalar_AnswersTheFirstCell_OrTheError(string dataBase)
         {
             TestEnv.UseSeeded(dataBase);
-            Assert.Equal("3", Plain(dataBase, Run(dataBase, "ExecuteScalar", "select count(*) from Users where U_ID>@U_ID;", "@U_ID", "0")));
+            Assert.Equal("3", Plain(Run(dataBase, "ExecuteScalar", "select count(*) from Users where U_ID>@U_ID;", "@U_ID", "0")));
             Assert.StartsWith("\bError:", Run(dataBase, "ExecuteScalar", "select count(*) from NoSuchTable;"));
         }
 
@@ -123,7 +128,7 @@ namespace BackEnd.Tests
         public void NewCreateDataString_AnswersTheFirstCellAsText(string dataBase)
         {
             TestEnv.UseSeeded(dataBase);
-            Assert.Equal("PO-1", Plain(dataBase, Run(dataBase, "NewCreateDataString", "select PO_NO from PurchaseOrder where PO_ID=@PO_ID;", "@PO_ID", "1")));
+            Assert.Equal("PO-1", Plain(Run(dataBase, "NewCreateDataString", "select PO_NO from PurchaseOrder where PO_ID=@PO_ID;", "@PO_ID", "1")));
         }
 
         [Theory]
@@ -132,9 +137,10 @@ namespace BackEnd.Tests
         public void SysExecuteNonQuery_RunsWithoutTheStamp(string dataBase)
         {
             TestEnv.UseSeeded(dataBase);
-            Assert.Equal("1", Plain(dataBase, Run(dataBase, "SysExecuteNonQuery", "update Guest set G_Name=@G_Name;", "@G_Name", "Gamma")));
+            Assert.Equal("1", Plain(Run(dataBase, "SysExecuteNonQuery", "update Guest set G_Name=@G_Name;", "@G_Name", "Gamma")));
             Assert.Equal("Gamma", TestEnv.Scalar("select G_Name from Guest"));
             Assert.Equal("", TestEnv.Scalar("select OperationTime from SystemConfig"));
+            Assert.StartsWith("\bError:", Run(dataBase, "SysExecuteNonQuery", "insert into Guest (G_Name,G_Code) values (@G_Name,@G_Code);", "@G_Name", "Gamma", "@G_Code", "A09"));
         }
 
         [Theory]

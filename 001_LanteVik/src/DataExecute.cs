@@ -109,20 +109,20 @@ namespace LanteVik
                     }
                     else if (cmd.CommandType == "ExecuteNonQuery")
                     {
-                        resultStr = mysql.ExecuteNonQuery(mysql.ConnStr, mysqlCommand).ToString();
+                        resultStr = JsonConvert.SerializeObject(mysql.ExecuteNonQuery(mysql.ConnStr, mysqlCommand).ToString());
 
                     }
                     else if (cmd.CommandType == "ExecuteScalar")
                     {
-                        resultStr = mysql.ExecuteScalar(mysql.ConnStr, mysqlCommand).ToString();
+                        resultStr = JsonConvert.SerializeObject(mysql.ExecuteScalar(mysql.ConnStr, mysqlCommand).ToString());
                     }
                     else if (cmd.CommandType == "NewCreateDataString")
                     {
-                        resultStr = mysql.NewCreateDataString(mysql.ConnStr, mysqlCommand);
+                        resultStr = JsonConvert.SerializeObject(mysql.NewCreateDataString(mysql.ConnStr, mysqlCommand));
                     }
                     else if (cmd.CommandType == "SysExecuteNonQuery")
                     {
-                        resultStr = mysql.SysExecuteNonQuery(mysql.ConnStr, mysqlCommand).ToString();
+                        resultStr = JsonConvert.SerializeObject(mysql.SysExecuteNonQuery(mysql.ConnStr, mysqlCommand).ToString());
                     }
 
                     if (mysql.ErrorMsg != string.Empty)

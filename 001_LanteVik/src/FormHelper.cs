@@ -211,7 +211,8 @@ namespace LanteVik
                 {
                    selectItems = selectItems + strArray1[count] + " from ";
                 }
-                selectItems = selectItems.Trim().Remove(0, 6) + " " + strArray1[select];
+                // With select 0 (a subquery only after the outer FROM) the list is the first segment alone.
+                selectItems = (selectItems + strArray1[select]).Trim().Remove(0, 6);
                 for (int count = select + 1; count < strArray1.Length; count++)
                 {
                     where = where + " from " + strArray1[count];

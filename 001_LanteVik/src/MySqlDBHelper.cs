@@ -106,9 +106,14 @@ namespace LanteVik
                     
                     #region 报错检查
 
-                    if (ex.Message.ToLower().Contains("uq_") && ex.Message.ToLower().Contains(" unique "))
+                    // MySQL reports it as "Duplicate entry '...' for key 'uq_...'".
+                    if (ex.Message.ToLower().Contains("uq_") && ex.Message.ToLower().Contains("duplicate entry"))
                     {
                         ErrorMsg = "您输入的单号已存在，请更换后重试！";
+                    }
+                    else
+                    {
+                        ErrorMsg = ex.Message;
                     }
 
                         #endregion
@@ -138,10 +143,9 @@ namespace LanteVik
 
             if (cmdSplit[0].ToLower() == "insert")
             {
-                name = cmdSplit[2];
-
                 if (cmdSplit.Length >= 3)
                 {
+                    name = cmdSplit[2];
                     fieldsStr = cmdSplit[0] + " " + cmdSplit[1] + " " + cmdSplit[2];
                 }
             }
@@ -181,7 +185,10 @@ namespace LanteVik
 
                 try
                 {
-                    obj = cmd.ExecuteNonQuery();
+                    // The prepended stamp changes every SystemConfig row; those rows are not the
+                    // caller's, so they are left out of the count.
+                    int stamped = Convert.ToInt32(new MySqlCommand("select count(*) from SystemConfig;", conn, trans).ExecuteScalar());
+                    obj = cmd.ExecuteNonQuery() - stamped;
                     trans.Commit();
                 }
                 catch (Exception ex)
@@ -210,7 +217,8 @@ namespace LanteVik
                         string nameStr = string.Empty;
                         for (int i = 0; i < arr1.Length; i++)
                         {
-                            if (arr1[i].ToLower() == name.ToLower())
+                            // "Guest" has two unique columns: the entry whose column is in the message is the one.
+                            if (arr1[i].ToLower() == name.ToLower() && ex.Message.ToLower().Contains(arr3[i].ToLower()))
                             {
                                 nameStr = arr2[i];
 
@@ -243,7 +251,7 @@ namespace LanteVik
                             ErrorMsg = "您输入的" + nameStr + "已存在，请更换后重试！";
                         }
                     }
-                    else if (ex.Message.ToLower().Contains("violates foreign key"))
+                    else if (ex.Message.ToLower().Contains("violates foreign key") || ex.Message.ToLower().Contains("cannot delete or update a parent row"))
                     {
                         ErrorMsg = "此数据资料已被其它数据引用，不允许删除！";
                     }
@@ -310,6 +318,7 @@ namespace LanteVik
             catch (Exception objError)
             {
                 ErrorMsg = objError.Message;
+                conn.Dispose();
             }
 
 
@@ -435,7 +444,8 @@ namespace LanteVik
 
                         if (lastDate > maxDateTm)
                         {
-                            cmd.Parameters["@BDate"].Value = maxDateTm.ToString(DateTimeFormatStr);
+                            // From the second after the window above, which already holds midnight.
+                            cmd.Parameters["@BDate"].Value = maxDateTm.AddSeconds(1).ToString(DateTimeFormatStr);
                             cmd.Parameters["@EDate"].Value = lastDate.ToString(DateTimeFormatStr);
                             PrepareCommand(cmd, conn, ref trans, false, cmd.CommandType, cmd.CommandText);
                             da.Fill(dt);
@@ -495,6 +505,8 @@ namespace LanteVik
                     }
 
                 }
+                // The date probe may have opened conn before cmd had it.
+                conn.Dispose();
 
             }
 
@@ -519,6 +531,7 @@ namespace LanteVik
                 catch (Exception)
                 {
                     ErrorMsg = "客户端与服务器的连接已断开，请联系管理员。";
+                    throw;
                 }
             }
 

@@ -132,14 +132,15 @@ namespace LanteVik
                 }
                 catch (Exception ex)
                 {
-                    // Only unique-key violations set ErrorMsg; any other failure leaves ErrorMsg
-                    // as it was, so the caller sees it only as a count of 0.
+                    // A unique-key violation gets the friendly message, any other failure its own text.
                     trans.Rollback();
                     // Needs both "uq_" and " unique " (with spaces) in the lower-cased message.
                     if (ex.Message.ToLower().Contains("uq_") && ex.Message.ToLower().Contains(" unique "))
                     {
                         this.ErrorMsg = "您输入的单号已存在，请更换后重试！";
                     }
+                    else
+                        this.ErrorMsg = ex.Message;
                 }
             }
             finally
@@ -170,9 +171,9 @@ namespace LanteVik
             string[] sArray = (cmd.CommandText).Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
             if (sArray[0].ToLower() == "insert")
             {
-                senenceString = sArray[2];
                 if (sArray.Length >= 3)
                 {
+                    senenceString = sArray[2];
                     keyLog = sArray[0] + " " + sArray[1] + " " + sArray[2];
                 }
             }
@@ -214,7 +215,12 @@ namespace LanteVik
                         PrepareCommand(cmd, conn, ref trans, true, cmd.CommandType, cmd.CommandText);
                         try
                         {
-                            val = cmd.ExecuteNonQuery();
+                            // The prepended stamp changes every SystemConfig row; those rows are not
+                            // the caller's, so they are left out of the count.
+                            int stamped;
+                            using (SQLiteCommand count = new SQLiteCommand("select count(*) from SystemConfig;", conn, trans))
+                                stamped = Convert.ToInt32(count.ExecuteScalar());
+                            val = cmd.ExecuteNonQuery() - stamped;
                             trans.Commit();
                         }
                         catch (Exception ex)
@@ -356,6 +362,7 @@ namespace LanteVik
             catch (Exception ex)
             {
                 this.ErrorMsg = ex.Message;
+                conn.Dispose();
             }
             return dbdr;
         }
@@ -447,7 +454,7 @@ namespace LanteVik
                         }
                         DateTime mxString = EDate;
                         // Windows stop at today's midnight; any later part of the range is fetched
-                        // in one extra pass below.
+                        // in one extra pass below, from the second after it.
                         if (EDate > DateTime.Now.Date)
                         {
                             mxString = DateTime.Now.Date;
@@ -468,7 +475,7 @@ namespace LanteVik
                         SDA.Fill(dt1);
                         if (EDate > mxString)
                         {
-                            cmd.Parameters["@BDate"].Value = mxString.ToString(DateTimeFormatStr);
+                            cmd.Parameters["@BDate"].Value = mxString.AddSeconds(1).ToString(DateTimeFormatStr);
                             cmd.Parameters["@EDate"].Value = EDate.ToString(DateTimeFormatStr);
                             PrepareCommand(cmd, conn, ref trans, false, cmd.CommandType, cmd.CommandText);
                             SDA.Fill(dt1);
@@ -502,7 +509,8 @@ namespace LanteVik
             }
             finally
             {
-                // Closes whatever connection cmd was last given; errors above are reported only
+                // Closes whatever connection cmd was last given, and this one, which the date
+                // probe may have opened before cmd had it; errors above are reported only
                 // through ErrorMsg.
                 if (cmd.Connection != null)
                 {
@@ -511,6 +519,7 @@ namespace LanteVik
                         cmd.Connection.Close();
                     }
                 }
+                conn.Dispose();
             }
             return ds;
         }
