@@ -110,6 +110,7 @@ namespace BackEnd.Tests
             Assert.Single(flow.UODS);
             Assert.Equal("10", flow.PG_LockedQuantity);
             Assert.Equal("C01\bC02", flow.R_Permissions);
+            Assert.Equal("", flow.U_password);
 
             Complete(uoid, 9, 1);
             Assert.Equal("onameLock", Respond(Message("getinfo", "车削")).ResponseMessage);
@@ -128,7 +129,10 @@ namespace BackEnd.Tests
             Complete(first, 10, 0);
             Assert.Equal("onameLock", Respond(Message("insertuo", "车削")).ResponseMessage);
 
-            string second = Insert("铣削");
+            AppMessage next = Message("insertuo", "铣削");
+            next.UO.UO_InsertDate = next.UO.UO_InsertDate.Replace('-', '/');
+            string second = Respond(next).UO.UO_ID;
+            Assert.Equal(TestEnv.Scalar("select max(UO_ID) from UserOpreator"), second);
             Assert.Equal(first, TestEnv.Scalar("select UO_PreID from UserOpreator where UO_ID=" + second));
             Assert.True(FormHelper.StrToDouble(TestEnv.Scalar("select UO_LiuZhuanTimeLong from UserOpreator where UO_ID=" + second)) >= 0);
 
@@ -152,6 +156,7 @@ namespace BackEnd.Tests
             Assert.Equal("1", TestEnv.Scalar("select UO_Status from UserOpreator where UO_ID=" + uoid));
             Assert.Equal("8", TestEnv.Scalar("select UO_CompletedQuantity from UserOpreator where UO_ID=" + uoid));
             Assert.Equal("1", TestEnv.Scalar("select UO_BadQuantity from UserOpreator where UO_ID=" + uoid));
+            Assert.Equal("1", TestEnv.Scalar("select UO_LostQuantity from UserOpreator where UO_ID=" + uoid));
             Assert.EndsWith("\r\n车削\r\nWorker(Y)", TestEnv.Scalar("select PG_CurrFlow from PurchaseGoods where PG_ID=1"));
             Assert.EndsWith("Worker(Y)\b", TestEnv.Scalar("select PG_WorkFlow from PurchaseGoods where PG_ID=1"));
             Assert.Equal("true", Complete(uoid, 8, 1).ResponseMessage);

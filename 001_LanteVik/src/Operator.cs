@@ -141,7 +141,7 @@ namespace LanteVik
 
             uo.UO_UseTimeLong = (DateTime.Now - FormHelper.ConvertToDateTime(uo.UO_BDate)).TotalMinutes.ToString();
 
-            zcmd.CommandText = "Update UserOpreator Set UO_Status=@UO_Status,UO_LostQuantity=(UO_FQuantity-UO_Quantity-UO_BadQuantity),UO_UseTimeLong=@UO_UseTimeLong,UO_EDate=@UO_EDate,UO_ModifyDate=@UO_ModifyDate where UO_ID=@UO_ID;";
+            zcmd.CommandText = "Update UserOpreator Set UO_Status=@UO_Status,UO_LostQuantity=(UO_FQuantity-UO_CompletedQuantity-UO_BadQuantity),UO_UseTimeLong=@UO_UseTimeLong,UO_EDate=@UO_EDate,UO_ModifyDate=@UO_ModifyDate where UO_ID=@UO_ID;";
             zcmd.Parameters.AddWithValue("@UO_EDate", DateTime.Now.ToString(DateTimeFormat));
             zcmd.Parameters.AddWithValue("@UO_ModifyDate", DateTime.Now.ToString(DateTimeFormat));
             zcmd.Parameters.AddWithValue("@UO_UseTimeLong", uo.UO_UseTimeLong);
@@ -274,9 +274,10 @@ namespace LanteVik
         {
             string _UO_ID;
             MySqlCommand cmd = new MySqlCommand();
-            cmd.CommandText = "select UO_ID from UserOpreator where UO_UID=@U_ID and UO_InsertDate=@UO_InsertDate;";
+            cmd.CommandText = "select UO_ID from UserOpreator where UO_UID=@U_ID and UO_InsertDate=@UO_InsertDate order by UO_ID desc;";
             cmd.Parameters.AddWithValue("@U_ID", U_ID);
-            cmd.Parameters.AddWithValue("@UO_InsertDate", UO_InsertDate);
+            // Compared in the form InsertUO stored it; the newest match is this insert.
+            cmd.Parameters.AddWithValue("@UO_InsertDate", FormHelper.ConvertToDateTime(UO_InsertDate).ToString(DateTimeFormat));
 
             _UO_ID = DE.NewCreateDataString(cmd);
 
@@ -682,7 +683,8 @@ namespace LanteVik
                     am.U_ID = rd["U_ID"].ToString();
                     am.U_LoginName = rd["U_LoginName"].ToString();
                     am.U_UserName = rd["U_UserName"].ToString();
-                    am.U_password = rd["U_password"].ToString();
+                    // getinfo needs no password, so the stored hash is not handed out.
+                    am.U_password = string.Empty;
                     am.U_Enabled = rd["U_Enabled"].ToString();
                     if (am.U_Enabled == "0" || rd["U_Type"].ToString() == "0")
                     {
