@@ -88,6 +88,7 @@ namespace BackEnd.Tests
         public void UFile_FetchesTheFileAndStampsItsTime()
         {
             TestEnv.Write(Path.Combine(guest, "DataFile", "d.txt"), "data", DateTime.Now);
+            TestEnv.Write(Path.Combine(res, "DataFile", "d.txt.temp"), "left by a broken transfer", DateTime.Now);
 
             new Synchronous().UploadFiles("127.0.0.2", "UFile:/DataFile/d.txt\b2020-01-02 03:04:05");
 

@@ -393,7 +393,8 @@ namespace LanteVik
         private void BackUpConfigReader()
         {
             cfgisread = false;
-            ServiceConfig._BackUPConfig = new BackUPConfig();
+            // The config is replaced whole, and blanked only when it can't be read, so other threads
+            // never see a blank config in between.
             string diskD = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles).PadRight(2).Substring(0, 2).Trim() + "\\";
             string filePath = diskD + "MeltaRoAutoBKConfig.db";
             if (File.Exists(filePath))
@@ -408,11 +409,15 @@ namespace LanteVik
                 }
                 catch//解密失败是的数据异常，应当抛弃
                 {
+                    ServiceConfig._BackUPConfig = new BackUPConfig();
                     return;
                 }
             }
             else
+            {
+                ServiceConfig._BackUPConfig = new BackUPConfig();
                 return;
+            }
 
             if (!TcpListenerStart)
             {

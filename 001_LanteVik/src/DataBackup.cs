@@ -47,12 +47,13 @@ namespace LanteVik
                 catch { return; }
             }
            
+            // Trimmed for both databases, as ResSync swaps this prefix for TargetDirectory\res.
+            if (ServiceConfig._BackUPConfig.ResDirectory.EndsWith("\\"))
+            {
+                ServiceConfig._BackUPConfig.ResDirectory = ServiceConfig._BackUPConfig.ResDirectory.Substring(0, ServiceConfig._BackUPConfig.ResDirectory.Length - 1);
+            }
             if (ServiceConfig._BackUPConfig.DataBase == "sqlite")
             {
-                if (ServiceConfig._BackUPConfig.ResDirectory.EndsWith("\\"))
-                {
-                    ServiceConfig._BackUPConfig.ResDirectory = ServiceConfig._BackUPConfig.ResDirectory.Substring(0, ServiceConfig._BackUPConfig.ResDirectory.Length - 1);
-                }
                 // The sqlite backup is a plain copy of Grids.dll from ResDirectory. If that file
                 // is missing, nothing is backed up or synced.
                 string fileName = ServiceConfig._BackUPConfig.ResDirectory + "\\Grids.dll";
@@ -79,8 +80,8 @@ namespace LanteVik
                    QuoteArgument(Convert.ToString(ServiceConfig._BackUPConfig.Port)), QuoteArgument(ServiceConfig._BackUPConfig.User), QuoteArgument(ServiceConfig._BackUPConfig.Password), QuoteArgument(ServiceConfig._BackUPConfig.DataBaseName), QuoteArgument(fileNameTarget));
                     string command = sbCommand.ToString();
                     string bin = BinPath();
-                    // Blocks the worker until mysqldump exits, so the timestamp below is written
-                    // only after the process has ended.
+                    // Blocks the worker until mysqldump exits; a failed dump throws, so the
+                    // timestamp below is written only after a dump that succeeded.
                     StartCmd(bin, command);
                     PUPDateUpdate();
                 }
@@ -239,6 +240,8 @@ namespace LanteVik
             proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;//隐藏
             proc.Start();
             proc.WaitForExit();
+            if (proc.ExitCode != 0)
+                throw new Exception("mysqldump exit code " + proc.ExitCode);
         }
         /// <summary>
         /// Wraps a value in double quotes using the Windows command-line escaping rules.

@@ -74,6 +74,7 @@ namespace LanteVik
             }
             catch (Exception)
             {
+                client.Close();
                 return null;
             }
             return client;
@@ -134,6 +135,7 @@ namespace LanteVik
 
             //得到网络流
             NetworkStream ns = client.GetStream();
+            FileStream fs = null;
             try
             {
                 //服务器端接受到文件名之后将其传到客
@@ -148,7 +150,8 @@ namespace LanteVik
                     Directory.CreateDirectory(Path.GetDirectoryName(ServiceConfig._BackUPConfig.ResDirectory + "\\" + fileName));
                 }
 
-                FileStream fs = new FileStream(ServiceConfig._BackUPConfig.ResDirectory + "\\" + fileName + ".temp", FileMode.OpenOrCreate, FileAccess.Write);
+                // Create empties a temp file left by an earlier, broken transfer.
+                fs = new FileStream(ServiceConfig._BackUPConfig.ResDirectory + "\\" + fileName + ".temp", FileMode.Create, FileAccess.Write);
                 int length = 0;
                 do
                 {
@@ -170,6 +173,8 @@ namespace LanteVik
             }
             catch (Exception)
             {
+                if (fs != null) fs.Close();
+                client.Close();
                 return;
             }
         }
@@ -194,14 +199,24 @@ namespace LanteVik
             //接受
             MemoryStream ms = new MemoryStream();
             int length = 0;
-            do
+            try
             {
-                length = netStream.Read(buffData, 0, 1024 * 4);
-                ms.Write(buffData, 0, length);
-            } while (length > 0);
-
-            netStream.Close();
-            client.Close();
+                do
+                {
+                    length = netStream.Read(buffData, 0, 1024 * 4);
+                    ms.Write(buffData, 0, length);
+                } while (length > 0);
+            }
+            catch (Exception)
+            {
+                // A dropped connection skips this type only; the other types still sync.
+                return Param;
+            }
+            finally
+            {
+                netStream.Close();
+                client.Close();
+            }
 
             byte[] buffer = ms.GetBuffer();
             string strReceived = Encoding.UTF8.GetString(buffer);
@@ -285,7 +300,7 @@ namespace LanteVik
                 {
                     if (directory == ServiceConfig._BackUPConfig.ResDirectory + "\\")
                     {
-                        if (!(".db".Contains(Path.GetExtension(files[j]).ToLower())) && !(Path.GetExtension(files[j]).ToLower()).Contains(".cfg"))
+                        if (Path.GetExtension(files[j]).ToLower() != ".db" && !(Path.GetExtension(files[j]).ToLower()).Contains(".cfg"))
                         {
                             if (new FileInfo(files[j]).Length > 0)
                             {
@@ -296,7 +311,7 @@ namespace LanteVik
                     }
                     else
                     {
-                        if (".nst,.png".Contains(Path.GetExtension(files[j]).ToLower()))
+                        if (Array.IndexOf(".nst,.png".Split(','), Path.GetExtension(files[j]).ToLower()) >= 0)
                         {
                             if (new FileInfo(files[j]).Length > 0)
                             {
