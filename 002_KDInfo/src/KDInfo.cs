@@ -129,9 +129,10 @@ namespace KDInfo
                 // again.
                 if (System.IO.File.Exists(filePath))
                 {
+                    StreamReader sr = null;
                     try
                     {
-                        StreamReader sr = new StreamReader(filePath);
+                        sr = new StreamReader(filePath);
 
                         NRCS = Desrialize(NRCS, sr.ReadToEnd());
 
@@ -140,6 +141,7 @@ namespace KDInfo
                     }
                     catch
                     {
+                        if (sr != null) sr.Close();
                         return string.Empty;
                     }
                 }
