@@ -311,7 +311,7 @@ namespace LanteVik
                     }
                     else
                     {
-                        if (Array.IndexOf(".nst,.png".Split(','), Path.GetExtension(files[j]).ToLower()) >= 0)
+                        if (Array.IndexOf(new[] { ".nst", ".png" }, Path.GetExtension(files[j]).ToLower()) >= 0)
                         {
                             if (new FileInfo(files[j]).Length > 0)
                             {
