@@ -11,12 +11,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.ServiceProcess;
-using System.ComponentModel;
 using System.Configuration.Install;
-using System.Timers;
-using System.Threading;
-using System.Diagnostics;
 using System.Runtime.InteropServices;
 
 namespace LanteVik
@@ -171,17 +166,15 @@ namespace LanteVik
                 string strReceived = "";
                 do
                 {
-                    length = clientStream.Read(buffer, 0, 20480);
+                    length = clientStream.Read(buffer, 0, buffer.Length);
                     ms.Write(buffer, 0, length);
-                    string realReceived = System.Text.Encoding.UTF8.GetString(ms.ToArray());
-                    strReceived = realReceived.TrimEnd(new char[1]);
+                    strReceived = System.Text.Encoding.UTF8.GetString(ms.ToArray()).TrimEnd(new char[1]);
                     if (strReceived.EndsWith("SQLCMDEnd") || strReceived.EndsWith("AppMessageEnd") || strReceived.StartsWith("GET /"))
                         break;
                 }
                 while (length > 0);
 
-                buffer = ms.ToArray(); string realReceived1 = System.Text.Encoding.UTF8.GetString(buffer);
-                strReceived = realReceived1.TrimEnd(new char[1]);
+                strReceived = System.Text.Encoding.UTF8.GetString(ms.ToArray()).TrimEnd(new char[1]);
                 if (strReceived.EndsWith("AppMessageEnd"))
                 {
                     strReceived = strReceived.Substring(0, strReceived.Length - "AppMessageEnd".Length);
