@@ -134,7 +134,7 @@ namespace LanteVik
         {
             #region 参数定义
 
-            string name = string.Empty;
+            string tableName = string.Empty;
             string fieldsStr = string.Empty;
 
             string[] cmdSplit = cmd.CommandText.Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
@@ -145,13 +145,13 @@ namespace LanteVik
             {
                 if (cmdSplit.Length >= 3)
                 {
-                    name = cmdSplit[2];
+                    tableName = cmdSplit[2];
                     fieldsStr = cmdSplit[0] + " " + cmdSplit[1] + " " + cmdSplit[2];
                 }
             }
             else if (cmdSplit[0].ToLower() == "update")
             {
-                name = cmdSplit[1];
+                tableName = cmdSplit[1];
 
                 if (cmdSplit.Length >= 4)
                 {
@@ -203,34 +203,34 @@ namespace LanteVik
 
                     if (ex.Message.ToLower().Contains("duplicate entry") && ex.Message.ToLower().Contains("for key "))
                     {
-                        string[] arr1 ={ 
+                        string[] tableArray ={ 
                             "AllType","Baojiadan","Guest","Guest","GuestType","Permission","PurchaseOrder","Roles",
                             "SGMaterial","Songhuodan","Users","Jiagongdan","Fapiao","Zhanghu"
                         };
-                        string[] arr2 ={ 
+                        string[] itemArray ={ 
                             "物料类别名称","单号","客户名称","客户代码","客户类别名称","权限名称","单号","用户组名","物料编号","单号","用户工号","单号","申请单号","账户名称"
                         };
-                        string[] arr3 ={ 
+                        string[] fieldArray ={ 
                             "AT_Name","BD_NO","G_Name","G_Code","GT_Name","P_Name","PO_NO","R_Name","SM_NO","SD_NO","U_LoginName","JD_NO","F_NO","Z_Name"
                         };
 
                         string nameStr = string.Empty;
-                        for (int i = 0; i < arr1.Length; i++)
+                        for (int i = 0; i < tableArray.Length; i++)
                         {
                             // "Guest" has two unique columns: the entry whose column is in the message is the one.
-                            if (arr1[i].ToLower() == name.ToLower() && ex.Message.ToLower().Contains(arr3[i].ToLower()))
+                            if (tableArray[i].ToLower() == tableName.ToLower() && ex.Message.ToLower().Contains(fieldArray[i].ToLower()))
                             {
-                                nameStr = arr2[i];
+                                nameStr = itemArray[i];
 
                                 #region zhuyao
 
-                                string[] arrs = arr3[i].Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                                string[] arrs = fieldArray[i].Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                                 for (int j = 0; j < arrs.Length; j++)
                                 {
                                     string par = "@" + arrs[j];
                                     if (cmd.Parameters[par] != null)
                                     {
-                                        nameStr += "\"" + ((MySqlParameter)cmd.Parameters[par]).Value.ToString() + "\"";
+                                        nameStr += "\"" + cmd.Parameters[par].Value.ToString() + "\"";
                                     }
 
                                 }
@@ -338,7 +338,7 @@ namespace LanteVik
             MySqlTransaction trans = null;
 
 
-            System.Collections.ArrayList AL = new System.Collections.ArrayList(); ;
+            System.Collections.ArrayList AL = new System.Collections.ArrayList();
             try
             {
                 AL = FormHelper.Desrialize(AL, cmd.CommandText);
@@ -364,24 +364,24 @@ namespace LanteVik
                     && cmd.CommandText.IndexOf("@BDate") == cmd.CommandText.LastIndexOf("@BDate")
                     && cmd.CommandText.IndexOf("@EDate") == cmd.CommandText.LastIndexOf("@EDate"))
                     {
-                        string cmdText = string.Empty;
-                        string orderbytext = string.Empty;
-                        FormHelper.SQLItemsCreater(ref cmdText, ref orderbytext, cmd.CommandText);
+                        string whereString = string.Empty;
+                        string selectItems = string.Empty;
+                        FormHelper.SQLItemsCreater(ref whereString, ref selectItems, cmd.CommandText);
 
                         #region SQL语句拆分
 
-                        int rightIndex = cmdText.LastIndexOf("@BDate");
-                        string md = cmdText.Substring(0, rightIndex).Replace(">", string.Empty).Replace("<", string.Empty).Replace("=", string.Empty).Trim();
-                        rightIndex = md.LastIndexOf(" ");
-                        md = md.Remove(0, rightIndex).Trim();
+                        int rightIndex = whereString.LastIndexOf("@BDate");
+                        string dateField = whereString.Substring(0, rightIndex).Replace(">", string.Empty).Replace("<", string.Empty).Replace("=", string.Empty).Trim();
+                        rightIndex = dateField.LastIndexOf(" ");
+                        dateField = dateField.Remove(0, rightIndex).Trim();
 
-                        rightIndex = cmdText.ToLower().LastIndexOf(" order by ");
+                        rightIndex = whereString.ToLower().LastIndexOf(" order by ");
                         if (rightIndex > 0)
                         {
-                            cmdText = cmdText.Substring(0, rightIndex);
+                            whereString = whereString.Substring(0, rightIndex);
                         }
 
-                        md = md.Replace("(", string.Empty);
+                        dateField = dateField.Replace("(", string.Empty);
 
                         #endregion #region SQL语句拆分
 
@@ -389,7 +389,7 @@ namespace LanteVik
 
                         DateTime firstDate = FormHelper.ConvertToDateTime(cmd.Parameters["@BDate"].Value);
                         DateTime lastDate = FormHelper.ConvertToDateTime(cmd.Parameters["@EDate"].Value);
-                        MySqlCommand cmdDate = new MySqlCommand(("select " + md + " " + cmdText + " order by " + md + " ASC LIMIT 1;"), conn);
+                        MySqlCommand cmdDate = new MySqlCommand(("select " + dateField + " " + whereString + " order by " + dateField + " ASC LIMIT 1;"), conn);
                         for (int i = 0; i < cmd.Parameters.Count; i++)
                         {
                             cmdDate.Parameters.AddWithValue(cmd.Parameters[i].ParameterName, cmd.Parameters[i].Value);

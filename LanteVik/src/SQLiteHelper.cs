@@ -163,7 +163,7 @@ namespace LanteVik
                 return 0;
             }
             string keyLog = string.Empty;
-            string senenceString = string.Empty;
+            string tableName = string.Empty;
             // Splits on spaces only, so the table is found only in SQL written as "insert into T
             // ..." or "update T ...". With "insert into Guest(G_Name) ..." the third word is
             // "Guest(G_Name)" and no table in the unique-key lookup matches. Blank text returned
@@ -173,13 +173,13 @@ namespace LanteVik
             {
                 if (sArray.Length >= 3)
                 {
-                    senenceString = sArray[2];
+                    tableName = sArray[2];
                     keyLog = sArray[0] + " " + sArray[1] + " " + sArray[2];
                 }
             }
             else if (sArray[0].ToLower() == "update")
             {
-                senenceString = sArray[1];
+                tableName = sArray[1];
                 if (sArray.Length >= 4)
                 {
                     if (sArray[3].ToLower().Contains("is_delete"))
@@ -246,26 +246,26 @@ namespace LanteVik
                                 // matches the next one.
                                 string[] tableArray = new string[] { "AllType", "Baojiadan", "Guest", "Guest", "GuestType", "Permission", "PurchaseOrder", "Roles", "SGMaterial", "Songhuodan", "Users", "Jiagongdan", "Fapiao", "Zhanghu" };
                                 string[] itemArray = new string[] { "物料类别名称", "单号", "客户名称", "客户代码", "客户类别名称", "权限名称", "单号", "用户组名", "物料编号", "单号", "用户工号", "单号", "申请单号", "账户名称" };
-                                string[] FieldArray = new string[] { "AT_Name", "BD_NO", "G_Name", "G_Code", "GT_Name", "P_Name", "PO_NO", "R_Name", "SM_NO", "SD_NO", "U_LoginName", "JD_NO", "F_NO", "Z_Name" };
+                                string[] fieldArray = new string[] { "AT_Name", "BD_NO", "G_Name", "G_Code", "GT_Name", "P_Name", "PO_NO", "R_Name", "SM_NO", "SD_NO", "U_LoginName", "JD_NO", "F_NO", "Z_Name" };
                                 string itemName = string.Empty;
                                 for (int i = 0; i < tableArray.Length; i++)
                                 {
-                                    if (tableArray[i].ToLower() == senenceString.ToLower())
+                                    if (tableArray[i].ToLower() == tableName.ToLower())
                                     {
-                                        if (ex.Message.ToLower().Contains(FieldArray[i].ToLower()))
+                                        if (ex.Message.ToLower().Contains(fieldArray[i].ToLower()))
                                         {
-                                            string paramterName = "@" + FieldArray[i];
+                                            string parameterName = "@" + fieldArray[i];
                                             try
                                             {
                                                 // Assumes the parameter is named "@" plus the
                                                 // column. If it is missing or its value is null, the
                                                 // catch leaves itemName empty and the message omits
                                                 // the value.
-                                                if (cmd.Parameters[paramterName] != null)
+                                                if (cmd.Parameters[parameterName] != null)
                                                 {
                                                     // E.g. label 客户名称 and value ABC give 客户名称"ABC" in
                                                     // the message.
-                                                    itemName = itemArray[i] + "\"" + cmd.Parameters[paramterName].Value.ToString() + "\"";
+                                                    itemName = itemArray[i] + "\"" + cmd.Parameters[parameterName].Value.ToString() + "\"";
                                                 }
                                             }
                                             catch
@@ -399,21 +399,21 @@ namespace LanteVik
                     // occurs exactly once in the text.
                     if (cmd.Parameters.Contains("@BDate") && cmd.Parameters.Contains("@EDate") && cmd.CommandText.Contains("@BDate") && cmd.CommandText.Contains("@EDate") && cmd.CommandText.IndexOf("@BDate") == cmd.CommandText.LastIndexOf("@BDate") && cmd.CommandText.IndexOf("@EDate") == cmd.CommandText.LastIndexOf("@EDate"))
                     {
-                        string selectString = string.Empty;
                         string whereString = string.Empty;
-                        FormHelper.SQLItemsCreater(ref selectString, ref whereString, cmd.CommandText);
+                        string selectItems = string.Empty;
+                        FormHelper.SQLItemsCreater(ref whereString, ref selectItems, cmd.CommandText);
 
                         // Takes the word just before @BDate as the date column after stripping <,
                         // > and =, e.g. "... where SD_Date>=@BDate and ..." gives SD_Date.
-                        int last30index = selectString.LastIndexOf("@BDate");
-                        string dateField = selectString.Substring(0, last30index).Replace(">", string.Empty).Replace("<", string.Empty).Replace("=", string.Empty).Trim();
-                        last30index = dateField.LastIndexOf(" ");
-                        dateField = dateField.Remove(0, last30index).Trim();
+                        int rightIndex = whereString.LastIndexOf("@BDate");
+                        string dateField = whereString.Substring(0, rightIndex).Replace(">", string.Empty).Replace("<", string.Empty).Replace("=", string.Empty).Trim();
+                        rightIndex = dateField.LastIndexOf(" ");
+                        dateField = dateField.Remove(0, rightIndex).Trim();
                         // Removed because the probe query below appends its own order by.
-                        last30index = selectString.ToLower().LastIndexOf(" order by ");
-                        if (last30index > 0)
+                        rightIndex = whereString.ToLower().LastIndexOf(" order by ");
+                        if (rightIndex > 0)
                         {
-                            selectString = selectString.Substring(0, last30index);
+                            whereString = whereString.Substring(0, rightIndex);
                         }
                         dateField = dateField.Replace("(", string.Empty);
                         // The adapter reuses cmd, so each Fill picks up the new window and appends
@@ -423,7 +423,7 @@ namespace LanteVik
                         DateTime EDate = FormHelper.ConvertToDateTime(cmd.Parameters["@EDate"].Value);
                         // Probe for the earliest date in the range, so the empty span before it is
                         // fetched in one pass instead of 30-day steps.
-                        SQLiteCommand scmd = new SQLiteCommand("select " + dateField + " " + selectString + " order by " + dateField + " ASC LIMIT 1;", conn);
+                        SQLiteCommand scmd = new SQLiteCommand("select " + dateField + " " + whereString + " order by " + dateField + " ASC LIMIT 1;", conn);
                         for(int i = 0;i<cmd.Parameters.Count;i++)
                         {
                             scmd.Parameters.AddWithValue(cmd.Parameters[i].ParameterName, cmd.Parameters[i].Value);
@@ -452,16 +452,16 @@ namespace LanteVik
                             SDA.Fill(dt1);
                             BDate = minDate;
                         }
-                        DateTime mxString = EDate;
+                        DateTime maxDate = EDate;
                         // Windows stop at today's midnight; any later part of the range is fetched
                         // in one extra pass below, from the second after it.
                         if (EDate > DateTime.Now.Date)
                         {
-                            mxString = DateTime.Now.Date;
+                            maxDate = DateTime.Now.Date;
                         }
                         // 30-day windows, each ending one second before the next begins. E.g. a
                         // 75-day span fills days 0–30 and 30–60 here, then 60–75 after the loop.
-                        while (BDate.AddDays(30) < mxString)
+                        while (BDate.AddDays(30) < maxDate)
                         {
                             cmd.Parameters["@BDate"].Value = BDate.ToString(DateTimeFormatStr);
                             cmd.Parameters["@EDate"].Value = BDate.AddDays(30).AddSeconds(-1).ToString(DateTimeFormatStr);
@@ -470,12 +470,12 @@ namespace LanteVik
                             BDate = BDate.AddDays(30);
                         }
                         cmd.Parameters["@BDate"].Value = BDate.ToString(DateTimeFormatStr);
-                        cmd.Parameters["@EDate"].Value = mxString.ToString(DateTimeFormatStr);
+                        cmd.Parameters["@EDate"].Value = maxDate.ToString(DateTimeFormatStr);
                         PrepareCommand(cmd, conn, ref trans, false, cmd.CommandType, cmd.CommandText);
                         SDA.Fill(dt1);
-                        if (EDate > mxString)
+                        if (EDate > maxDate)
                         {
-                            cmd.Parameters["@BDate"].Value = mxString.AddSeconds(1).ToString(DateTimeFormatStr);
+                            cmd.Parameters["@BDate"].Value = maxDate.AddSeconds(1).ToString(DateTimeFormatStr);
                             cmd.Parameters["@EDate"].Value = EDate.ToString(DateTimeFormatStr);
                             PrepareCommand(cmd, conn, ref trans, false, cmd.CommandType, cmd.CommandText);
                             SDA.Fill(dt1);
