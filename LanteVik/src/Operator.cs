@@ -119,12 +119,12 @@ namespace LanteVik
 
 
             //检测这单是不是已经完工，如果状态已经为1就表示完工过
-            MySqlCommand zcmd = new MySqlCommand();
-            zcmd.CommandText = "Select UO_Status from UserOpreator where UO_ID=@UO_ID;";
-            zcmd.Parameters.AddWithValue("@UO_ID", uo.UO_ID);
+            MySqlCommand cmd = new MySqlCommand();
+            cmd.CommandText = "Select UO_Status from UserOpreator where UO_ID=@UO_ID;";
+            cmd.Parameters.AddWithValue("@UO_ID", uo.UO_ID);
 
 
-            if (DE.NewCreateDataString(zcmd) == "1")
+            if (DE.NewCreateDataString(cmd) == "1")
             {
                 am.UODS = new UserOpreatorDetail_M[] { };
                 am.UO = new UserOpreator_M();
@@ -141,13 +141,13 @@ namespace LanteVik
 
             uo.UO_UseTimeLong = (DateTime.Now - FormHelper.ConvertToDateTime(uo.UO_BDate)).TotalMinutes.ToString();
 
-            zcmd.CommandText = "Update UserOpreator Set UO_Status=@UO_Status,UO_LostQuantity=(UO_FQuantity-UO_CompletedQuantity-UO_BadQuantity),UO_UseTimeLong=@UO_UseTimeLong,UO_EDate=@UO_EDate,UO_ModifyDate=@UO_ModifyDate where UO_ID=@UO_ID;";
-            zcmd.Parameters.AddWithValue("@UO_EDate", DateTime.Now.ToString(DateTimeFormat));
-            zcmd.Parameters.AddWithValue("@UO_ModifyDate", DateTime.Now.ToString(DateTimeFormat));
-            zcmd.Parameters.AddWithValue("@UO_UseTimeLong", uo.UO_UseTimeLong);
-            zcmd.Parameters.AddWithValue("@UO_Status", uo.UO_Status);
+            cmd.CommandText = "Update UserOpreator Set UO_Status=@UO_Status,UO_LostQuantity=(UO_FQuantity-UO_CompletedQuantity-UO_BadQuantity),UO_UseTimeLong=@UO_UseTimeLong,UO_EDate=@UO_EDate,UO_ModifyDate=@UO_ModifyDate where UO_ID=@UO_ID;";
+            cmd.Parameters.AddWithValue("@UO_EDate", DateTime.Now.ToString(DateTimeFormat));
+            cmd.Parameters.AddWithValue("@UO_ModifyDate", DateTime.Now.ToString(DateTimeFormat));
+            cmd.Parameters.AddWithValue("@UO_UseTimeLong", uo.UO_UseTimeLong);
+            cmd.Parameters.AddWithValue("@UO_Status", uo.UO_Status);
 
-            int result = DE.ExecuteNonQuery(zcmd);
+            int result = DE.ExecuteNonQuery(cmd);
             if (result > 0)
             {
                 am.UO = new UserOpreator_M();
@@ -173,25 +173,25 @@ namespace LanteVik
 
             UserOpreator_M uo = am.UO;
 
-            MySqlCommand zcmd = new MySqlCommand();
+            MySqlCommand cmd = new MySqlCommand();
             ArrayList al = new ArrayList();
 
             //检测是否有未完工的锁定数量
-            zcmd.CommandText = "select sum(UO_FQuantity-UO_BadQuantity-UO_CompletedQuantity) as LockedQ from UserOpreator where is_delete=0 and UO_Status=0 and UO_LCID=@LCID;";
-            al.Add(zcmd.CommandText);
+            cmd.CommandText = "select sum(UO_FQuantity-UO_BadQuantity-UO_CompletedQuantity) as LockedQ from UserOpreator where is_delete=0 and UO_Status=0 and UO_LCID=@LCID;";
+            al.Add(cmd.CommandText);
 
             //检测是否允许开工?
-            zcmd.CommandText = "select Count(*) from UserOpreator  where is_delete=0  and UO_OName=@UO_OName and UO_LCID=@LCID;";
-            al.Add(zcmd.CommandText);
+            cmd.CommandText = "select Count(*) from UserOpreator  where is_delete=0  and UO_OName=@UO_OName and UO_LCID=@LCID;";
+            al.Add(cmd.CommandText);
 
             //读取上一道完工的工序
-            zcmd.CommandText = "select UO_EDate,UO_ID from UserOpreator  where is_delete=0  and UO_Status=1 and UO_LCID=@LCID order by UO_EDate Desc limit 1;";
-            al.Add(zcmd.CommandText);
+            cmd.CommandText = "select UO_EDate,UO_ID from UserOpreator  where is_delete=0  and UO_Status=1 and UO_LCID=@LCID order by UO_EDate Desc limit 1;";
+            al.Add(cmd.CommandText);
 
-            zcmd.Parameters.AddWithValue("@LCID", uo.UO_LCID);
-            zcmd.Parameters.AddWithValue("@UO_OName", uo.UO_OName);
-            zcmd.CommandText = FormHelper.Serialize(al);
-            DataSet ds = DE.ExecuteDataSet(zcmd);
+            cmd.Parameters.AddWithValue("@LCID", uo.UO_LCID);
+            cmd.Parameters.AddWithValue("@UO_OName", uo.UO_OName);
+            cmd.CommandText = FormHelper.Serialize(al);
+            DataSet ds = DE.ExecuteDataSet(cmd);
 
             if (ds.Tables.Count != 3)
             {
@@ -220,23 +220,23 @@ namespace LanteVik
             uo.UO_PreID = UO_PreID;
             uo.UO_LiuZhuanTimeLong = (DateTime.Now - PO_BTime).TotalMinutes.ToString();
 
-            zcmd.CommandText = "insert into UserOpreator (UO_LiuZhuanTimeLong,UO_PreID,UO_OName,UO_UID,UO_UName,UO_LCID,UO_Type,UO_FQuantity,UO_Weight,UO_Status,UO_BDate,UO_UPrice,UO_Dis,UO_Mark,UO_InsertDate,UO_ModifyDate) Values(@UO_LiuZhuanTimeLong,@UO_PreID,@UO_OName,@UO_UID,@UO_UName,@UO_LCID,@UO_Type,@UO_FQuantity,@UO_Weight,@UO_Status,@UO_BDate,@UO_UPrice,@UO_Dis,@UO_Mark,@UO_InsertDate,@UO_ModifyDate)";
-            zcmd.Parameters.AddWithValue("@UO_UID", uo.UO_UID);
-            zcmd.Parameters.AddWithValue("@UO_UName", uo.UO_UName);
-            zcmd.Parameters.AddWithValue("@UO_LCID", uo.UO_LCID);
-            zcmd.Parameters.AddWithValue("@UO_Type", uo.UO_Type);
-            zcmd.Parameters.AddWithValue("@UO_FQuantity", uo.UO_FQuantity);
-            zcmd.Parameters.AddWithValue("@UO_Weight", uo.UO_Weight);
-            zcmd.Parameters.AddWithValue("@UO_Status", uo.UO_Status);
-            zcmd.Parameters.AddWithValue("@UO_BDate", FormHelper.ConvertToDateTime(uo.UO_BDate).ToString(DateTimeFormat));
-            zcmd.Parameters.AddWithValue("@UO_UPrice", uo.UO_UPrice);
-            zcmd.Parameters.AddWithValue("@UO_Dis", uo.UO_Dis);
-            zcmd.Parameters.AddWithValue("@UO_Mark", uo.UO_Mark);
-            zcmd.Parameters.AddWithValue("@UO_InsertDate", FormHelper.ConvertToDateTime(uo.UO_InsertDate).ToString(DateTimeFormat));
-            zcmd.Parameters.AddWithValue("@UO_ModifyDate", FormHelper.ConvertToDateTime(uo.UO_ModifyDate).ToString(DateTimeFormat));
-            zcmd.Parameters.AddWithValue("@UO_PreID", uo.UO_PreID);
-            zcmd.Parameters.AddWithValue("@UO_LiuZhuanTimeLong", uo.UO_LiuZhuanTimeLong);
-            int result = DE.ExecuteNonQuery(zcmd);
+            cmd.CommandText = "insert into UserOpreator (UO_LiuZhuanTimeLong,UO_PreID,UO_OName,UO_UID,UO_UName,UO_LCID,UO_Type,UO_FQuantity,UO_Weight,UO_Status,UO_BDate,UO_UPrice,UO_Dis,UO_Mark,UO_InsertDate,UO_ModifyDate) Values(@UO_LiuZhuanTimeLong,@UO_PreID,@UO_OName,@UO_UID,@UO_UName,@UO_LCID,@UO_Type,@UO_FQuantity,@UO_Weight,@UO_Status,@UO_BDate,@UO_UPrice,@UO_Dis,@UO_Mark,@UO_InsertDate,@UO_ModifyDate)";
+            cmd.Parameters.AddWithValue("@UO_UID", uo.UO_UID);
+            cmd.Parameters.AddWithValue("@UO_UName", uo.UO_UName);
+            cmd.Parameters.AddWithValue("@UO_LCID", uo.UO_LCID);
+            cmd.Parameters.AddWithValue("@UO_Type", uo.UO_Type);
+            cmd.Parameters.AddWithValue("@UO_FQuantity", uo.UO_FQuantity);
+            cmd.Parameters.AddWithValue("@UO_Weight", uo.UO_Weight);
+            cmd.Parameters.AddWithValue("@UO_Status", uo.UO_Status);
+            cmd.Parameters.AddWithValue("@UO_BDate", FormHelper.ConvertToDateTime(uo.UO_BDate).ToString(DateTimeFormat));
+            cmd.Parameters.AddWithValue("@UO_UPrice", uo.UO_UPrice);
+            cmd.Parameters.AddWithValue("@UO_Dis", uo.UO_Dis);
+            cmd.Parameters.AddWithValue("@UO_Mark", uo.UO_Mark);
+            cmd.Parameters.AddWithValue("@UO_InsertDate", FormHelper.ConvertToDateTime(uo.UO_InsertDate).ToString(DateTimeFormat));
+            cmd.Parameters.AddWithValue("@UO_ModifyDate", FormHelper.ConvertToDateTime(uo.UO_ModifyDate).ToString(DateTimeFormat));
+            cmd.Parameters.AddWithValue("@UO_PreID", uo.UO_PreID);
+            cmd.Parameters.AddWithValue("@UO_LiuZhuanTimeLong", uo.UO_LiuZhuanTimeLong);
+            int result = DE.ExecuteNonQuery(cmd);
 
             if (result > 0)
             {
@@ -272,16 +272,13 @@ namespace LanteVik
         /// <returns></returns>
         public string NewUOID(string U_ID, string UO_InsertDate)
         {
-            string _UO_ID;
             MySqlCommand cmd = new MySqlCommand();
             cmd.CommandText = "select UO_ID from UserOpreator where UO_UID=@U_ID and UO_InsertDate=@UO_InsertDate order by UO_ID desc;";
             cmd.Parameters.AddWithValue("@U_ID", U_ID);
             // Compared in the form InsertUO stored it; the newest match is this insert.
             cmd.Parameters.AddWithValue("@UO_InsertDate", FormHelper.ConvertToDateTime(UO_InsertDate).ToString(DateTimeFormat));
 
-            _UO_ID = DE.NewCreateDataString(cmd);
-
-            return _UO_ID;
+            return DE.NewCreateDataString(cmd);
         }
 
 
@@ -354,11 +351,11 @@ namespace LanteVik
         /// <returns></returns>
         public string UOUpdateAfterUDActionCMDStr()
         {
-            string completedQuality = " ifnull((select Sum(UD_Quantity) from UserOpreatorDetail where is_delete=0 and UD_UOID=UO_ID),0)";
+            string completedQuantity = " ifnull((select Sum(UD_Quantity) from UserOpreatorDetail where is_delete=0 and UD_UOID=UO_ID),0)";
             string badQuantity = " ifnull((select Sum(UD_BadQuantity) from UserOpreatorDetail where is_delete=0 and UD_UOID=UO_ID),0)";
             string weight = " ifnull((select Sum(UD_Weight) from UserOpreatorDetail where is_delete=0 and UD_UOID=UO_ID),0)";
             // Sql命令语句构造
-            return "Update UserOpreator set UO_CompletedQuantity=" + completedQuality + ", UO_BadQuantity=" + badQuantity + ", UO_Weight=" + weight + " where UO_ID=@UO_ID;";
+            return "Update UserOpreator set UO_CompletedQuantity=" + completedQuantity + ", UO_BadQuantity=" + badQuantity + ", UO_Weight=" + weight + " where UO_ID=@UO_ID;";
         }
 
 
@@ -548,10 +545,10 @@ namespace LanteVik
             //首先计算该订单已经锁定的数量 锁定值 = 任务数量 - 缺失数量 - 完工数量
             string PG_LockedQuantity = "ifnull((select sum(UO_FQuantity-UO_BadQuantity-UO_CompletedQuantity) from UserOpreator where is_delete=0 and UO_Status=0 and UO_LCID=pg.PG_ID),0)";
 
-            string resultAL = "pg.PG_Name,pg.PG_GM,pg.PG_Dis,pg.PG_Status,pg.PG_Quantity," + PG_LockedQuantity + " as PG_LockedQuantity,po.PO_NO,po.PO_Status,po.PO_BTime,po.PO_ETime,po.PO_YWY,po.PO_Dis,g.G_Name,g.G_Code ";
+            string selectItems = "pg.PG_Name,pg.PG_GM,pg.PG_Dis,pg.PG_Status,pg.PG_Quantity," + PG_LockedQuantity + " as PG_LockedQuantity,po.PO_NO,po.PO_Status,po.PO_BTime,po.PO_ETime,po.PO_YWY,po.PO_Dis,g.G_Name,g.G_Code ";
 
             //获取任务单所有发送过来的字段
-            cmd.CommandText = "select " + resultAL + " from PurchaseGoods as pg,PurchaseOrder as po,Guest as g where pg.is_delete=0 and  pg.PG_ID=@PG_ID and po.PO_ID=pg.PG_POID and g.G_ID=po.PO_GuestID;";
+            cmd.CommandText = "select " + selectItems + " from PurchaseGoods as pg,PurchaseOrder as po,Guest as g where pg.is_delete=0 and  pg.PG_ID=@PG_ID and po.PO_ID=pg.PG_POID and g.G_ID=po.PO_GuestID;";
             al.Add(cmd.CommandText);
             cmd.CommandText = "select * from UserOpreator  where is_delete=0  and UO_Status=0 and UO_LCID=@PG_ID and UO_UID=@U_ID limit 1;";
             al.Add(cmd.CommandText);
