@@ -82,7 +82,7 @@ namespace LanteVik
 
         private void ResSyn(string resType, string guestIP)
         {
-            ArrayList Param = GetSeviceResFileInfoList(resType, guestIP);
+            ArrayList Param = GetServiceResFileInfoList(resType, guestIP);
 
             if (Param.Count < 2)
                 return;
@@ -155,7 +155,7 @@ namespace LanteVik
                 int length = 0;
                 do
                 {
-                    length = ns.Read(buffData, 0, 1024 * 4);
+                    length = ns.Read(buffData, 0, buffData.Length);
                     fs.Write(buffData, 0, length);
                 } while (length > 0);
                 fs.Flush();
@@ -179,7 +179,7 @@ namespace LanteVik
             }
         }
 
-        private ArrayList GetSeviceResFileInfoList(string resType, string guestIP)
+        private ArrayList GetServiceResFileInfoList(string resType, string guestIP)
         {
             ArrayList Param = new ArrayList();
             TcpClient client = TcpClientCreater(guestIP);
@@ -189,9 +189,7 @@ namespace LanteVik
             //得到网络流
             NetworkStream netStream = client.GetStream();
             //发送获取资源文件信息列表
-            string command = resType;
-
-            byte[] buffStr = Encoding.UTF8.GetBytes(command);
+            byte[] buffStr = Encoding.UTF8.GetBytes(resType);
             netStream.Write(buffStr, 0, buffStr.Length);
 
             //每次传输的字节大小
@@ -203,7 +201,7 @@ namespace LanteVik
             {
                 do
                 {
-                    length = netStream.Read(buffData, 0, 1024 * 4);
+                    length = netStream.Read(buffData, 0, buffData.Length);
                     ms.Write(buffData, 0, length);
                 } while (length > 0);
             }
@@ -220,7 +218,7 @@ namespace LanteVik
 
             byte[] buffer = ms.GetBuffer();
             string strReceived = Encoding.UTF8.GetString(buffer);
-            string paraStr = strReceived.TrimEnd(new char[1]) as string;
+            string paraStr = strReceived.TrimEnd(new char[1]);
             try
             {
                 //反序列化对象
@@ -240,7 +238,7 @@ namespace LanteVik
 
             for (int i = 0; i < fileList.Length; i++)
             {
-                fileList[i] = System.IO.Path.GetFileName(fileList[i]); ;
+                fileList[i] = System.IO.Path.GetFileName(fileList[i]);
             }
 
             return fileList;
