@@ -53,6 +53,8 @@ namespace LanteVik
             {
                 MD5 md5Hash = MD5.Create();
 
+                // Encoding.Default is the machine's ANSI code page, so the same text can hash
+                // differently on machines with other code pages.
                 byte[] data = md5Hash.ComputeHash(Encoding.Default.GetBytes(input));
 
                 // Loop through each byte of the hashed data 
@@ -157,8 +159,6 @@ namespace LanteVik
                 IFormatter formatter = new BinaryFormatter();
                 // Types are resolved by the binder against this assembly and the core library.
                 formatter.Binder = new UBinder();
-                // Encoding.Default is the machine's ANSI code page, so the same text can hash
-                // differently on machines with other code pages.
                 byte[] bytes = Convert.FromBase64String(str);
                 MemoryStream stream = new MemoryStream(bytes);
                 obj = (T)formatter.Deserialize(stream);
@@ -184,38 +184,38 @@ namespace LanteVik
         public static void SQLItemsCreater(ref string where, ref string selectItems, string sqlCmdText)
         {            
             selectItems = where = string.Empty;
-            var strArray1 = (" " + sqlCmdText).ToLower().Replace(" from ", "\u000C").Replace(" select ", "\u0008").Replace("(select ", "\u0008").Split('\u000C');
+            var segments = (" " + sqlCmdText).ToLower().Replace(" from ", "\u000C").Replace(" select ", "\u0008").Replace("(select ", "\u0008").Split('\u000C');
             int select = 0;
-            if (strArray1.Length == 2)
+            if (segments.Length == 2)
             {
-                strArray1 = sqlCmdText.Replace(" from ", "\u000C").Replace(" FROM ", "\u000C").Replace(" From ", "\u000C").Split('\u000C');
-                selectItems = strArray1[0].Trim().Remove(0, 6);//6是select的长度
-                where = " from " + strArray1[1];
+                segments = sqlCmdText.Replace(" from ", "\u000C").Replace(" FROM ", "\u000C").Replace(" From ", "\u000C").Split('\u000C');
+                selectItems = segments[0].Trim().Remove(0, 6);//6是select的长度
+                where = " from " + segments[1];
             }
             else
             {
                 //解析
-                for (int count = 0; count < strArray1.Length - 1; count++)
+                for (int count = 0; count < segments.Length - 1; count++)
                 {
                     // Ends with select holding the last segment that has no nested select, which
                     // is taken to be the outer FROM boundary.
-                    if (!strArray1[count].Contains("\u0008"))
+                    if (!segments[count].Contains("\u0008"))
                     {
                         select = count;
                     }
                 }
                 // Splits the original text, keeping its case. Only the from, FROM and From
                 // spellings are recognized.
-                strArray1 = sqlCmdText.Replace(" from ", "\u000C").Replace(" FROM ", "\u000C").Replace(" From ", "\u000C").Split('\u000C');
+                segments = sqlCmdText.Replace(" from ", "\u000C").Replace(" FROM ", "\u000C").Replace(" From ", "\u000C").Split('\u000C');
                 for (int count = 0; count < select; count++)
                 {
-                   selectItems = selectItems + strArray1[count] + " from ";
+                   selectItems = selectItems + segments[count] + " from ";
                 }
                 // With select 0 (a subquery only after the outer FROM) the list is the first segment alone.
-                selectItems = (selectItems + strArray1[select]).Trim().Remove(0, 6);
-                for (int count = select + 1; count < strArray1.Length; count++)
+                selectItems = (selectItems + segments[select]).Trim().Remove(0, 6);
+                for (int count = select + 1; count < segments.Length; count++)
                 {
-                    where = where + " from " + strArray1[count];
+                    where = where + " from " + segments[count];
                 }
             }
             where = where.Trim();
@@ -241,8 +241,8 @@ namespace LanteVik
             }
             else
             {
-                byte[] zippedData = Convert.FromBase64String(zippedString.ToString());
-                return (string)(Encoding.UTF8.GetString(Decompress(zippedData)));
+                byte[] zippedData = Convert.FromBase64String(zippedString);
+                return Encoding.UTF8.GetString(Decompress(zippedData));
             }
         }
 
@@ -281,8 +281,8 @@ namespace LanteVik
             // assemblyName is ignored, so a type serialized from another assembly binds to the
             // type with the same full name here or in the core library (ArrayList, String,
             // DateTime). An unknown name throws SerializationException.
-            System.Reflection.Assembly ass = System.Reflection.Assembly.GetExecutingAssembly();
-            Type type = ass.GetType(typeName) ?? typeof(object).Assembly.GetType(typeName);
+            System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
+            Type type = assembly.GetType(typeName) ?? typeof(object).Assembly.GetType(typeName);
             if (type == null)
             {
                 throw new SerializationException("Type not found: " + typeName);
