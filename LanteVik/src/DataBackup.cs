@@ -17,9 +17,9 @@ namespace LanteVik
         /// Records the time of the last successful backup in SystemConfig.
         /// </summary>
         public void PUPDateUpdate() {
-            MySqlCommand _MySqlCommand = new MySqlCommand();
-            _MySqlCommand.CommandText = "update SystemConfig set PUPDate='" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "';";
-            new DataExecute().ExecuteNonQuery(_MySqlCommand);
+            MySqlCommand cmd = new MySqlCommand();
+            cmd.CommandText = "update SystemConfig set PUPDate='" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "';";
+            new DataExecute().ExecuteNonQuery(cmd);
         }
         public void DataBackup(Object sender, DoWorkEventArgs e)
         { 
@@ -29,7 +29,7 @@ namespace LanteVik
             // Strips separators to give a 14-digit yyyyMMddHHmmss stem, so names order the same
             // way as the time they were made. Two runs in the same second share a name.
             sb.AppendFormat("{0}", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss").Replace("-", "").Replace(":", "").Replace(" ", ""));
-            string fileNamet = sb.ToString();
+            string fileNameStem = sb.ToString();
             // Trims one trailing backslash so the later "\\" joins do not double it. This writes
             // back into the shared config, so later readers see the trimmed value.
             if (ServiceConfig._BackUPConfig.TargetDirectory.EndsWith("\\"))
@@ -63,7 +63,7 @@ namespace LanteVik
                 }
 
                 searcher = "*.bak";
-                string fileNameTarget = ServiceConfig._BackUPConfig.TargetDirectory + "\\" + fileNamet + ".bak";
+                string fileNameTarget = ServiceConfig._BackUPConfig.TargetDirectory + "\\" + fileNameStem + ".bak";
                 File.Copy(fileName, fileNameTarget, true);
                 PUPDateUpdate();
             }
@@ -73,7 +73,7 @@ namespace LanteVik
                 {
                     System.Text.StringBuilder sbCommand = new System.Text.StringBuilder();
                     searcher = "*.adbk";
-                    string fileNameTarget = ServiceConfig._BackUPConfig.TargetDirectory + "\\" + fileNamet + ".adbk";
+                    string fileNameTarget = ServiceConfig._BackUPConfig.TargetDirectory + "\\" + fileNameStem + ".adbk";
                     // -r makes mysqldump write the dump straight to the target file. Every value
                     // goes through QuoteArgument so spaces and quotes survive the command line.
                     sbCommand.AppendFormat("--quick --host=localhost --default-character-set=utf8 --lock-tables --verbose  --force --port={0} --user={1} --password={2} {3} -r {4}",
@@ -285,11 +285,11 @@ namespace LanteVik
         private string GetMysqlPath()
         {
             string returnStr = string.Empty;
-            MySqlConnection _MySqlCOnnection = new MySqlConnection(ServiceConfig._BackUPConfig.DBConnStr);
+            MySqlConnection conn = new MySqlConnection(ServiceConfig._BackUPConfig.DBConnStr);
             try
             {
-                _MySqlCOnnection.Open();
-                MySqlCommand  cmd = new MySqlCommand("select @@basedir as basePath from dual;", _MySqlCOnnection);
+                conn.Open();
+                MySqlCommand  cmd = new MySqlCommand("select @@basedir as basePath from dual;", conn);
                 MySqlDataReader reader = cmd.ExecuteReader();
                 while (reader.Read())
                 {
@@ -303,8 +303,8 @@ namespace LanteVik
             catch (Exception ex)
             { 
             }
-            _MySqlCOnnection.Close();
-            _MySqlCOnnection.Dispose();            
+            conn.Close();
+            conn.Dispose();            
             // MySQL may report the basedir with forward slashes, so they are turned into Windows
             // separators.
             returnStr = returnStr.Replace(@"/", @"\");
